@@ -26,7 +26,7 @@ namespace WindowsAudio
                 ? new Part("SuperMix", null, dac)
                 : new Part("SuperMix", null, dac,
                     new Part("Volume", sidetoneVolume, new Part("Mute", sidetoneMute, new Part("ADC", null))));
-            var speaker = new Part("Speaker", null, new Part("Volume", new VolumeLevel(), superMix));
+            var speaker = new Part("Speaker", null, new Part("Volume", null, superMix));
             return new Topology(new Part("Connector", null) { ConnectedTo = speaker });
         }
 
