@@ -61,9 +61,10 @@ namespace ObleRio.Audio
                 // and false is reported.
                 var wasMuted = KsSidetoneControl.GetMuted(renderDevice);
                 if (wasMuted == null) return false;
-                KsSidetoneControl.SetMuted(renderDevice, !wasMuted.Value);
+                // A write the driver refuses leaves the state as it was: sidetone on = not muted.
+                if (!KsSidetoneControl.SetMuted(renderDevice, !wasMuted.Value)) return !wasMuted.Value;
                 // The new sidetone state equals the old mute state: muted before means sidetone is
-                // on now. The result of the set call is not checked.
+                // on now.
                 return wasMuted.Value;
             }
             

@@ -18,6 +18,7 @@
 #define CR_NO_SUCH_DEVNODE 0x0D
 #define CR_BUFFER_SMALL 0x1A
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_ACCESS_DENIED 5
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_MORE_DATA 234
 #define ERROR_NOT_FOUND 1168
@@ -68,6 +69,8 @@ static const ks_connection connections[] = {
 #define MAX_LEVEL 0
 int32_t sidetone_mute = 1;
 int32_t sidetone_level = -20 * 65536;
+/* Set by the tests to have the driver refuse every write, as a device that is busy does. */
+int32_t rejects_sets = 0;
 static int32_t capture_level = 0;
 
 static const char *const endpoint = "SWD\\MMDEVAPI\\{0.0.0.00000000}.{ks}";
@@ -182,6 +185,10 @@ static int audio_property(const ks_node_property *request, void *out, int out_le
     }
     if (type == KSPROPERTY_TYPE_GET) return answer(value, 4, out, out_length, returned, ERROR_MORE_DATA);
     if (type == KSPROPERTY_TYPE_SET) {
+        if (rejects_sets) {
+            errno = ERROR_ACCESS_DENIED;
+            return 0;
+        }
         if (out_length < 4) {
             errno = ERROR_INSUFFICIENT_BUFFER;
             return 0;

@@ -63,6 +63,23 @@ namespace ObleRio.Tests
             Assert.False(SidetoneMuted(headset));
         }
 
+        [Fact]
+        public void SidetoneToggleThatTheKsFilterRefusesPrintsTheUnchangedState()
+        {
+            var headset = Headset.Create("ks");
+            Run(headset, "sidetone off");
+            Headset.KsRejectsSets = true;
+            try
+            {
+                Assert.Equal(new[] { "sidetone: off" }, Run(headset, "sidetone toggle"));
+            }
+            finally
+            {
+                Headset.KsRejectsSets = false;
+            }
+            Assert.True(SidetoneMuted(headset));
+        }
+
         [Theory]
         [InlineData("topology")]
         [InlineData("ks")]
