@@ -23,14 +23,14 @@ namespace ObleRio.Audio
         {
             // Topology wins whenever a mute node exists; the kernel-streaming path is never
             // consulted in that case.
-            IAudioMute? udMute = FindSidetoneMute(renderDevice);
+            IAudioMute? topologyMute = FindSidetoneMute(renderDevice);
             // A null result from the fallback compares unequal to false, so an unreadable state
             // reports sidetone off.
-            if (udMute == null)
+            if (topologyMute == null)
                 return KsSidetoneControl.GetMuted(renderDevice) == false;
             
-            udMute.GetMute(out bool udMuted);
-            return !udMuted; // Sidetone ON = mute OFF
+            topologyMute.GetMute(out bool topologyMuted);
+            return !topologyMuted; // Sidetone ON = mute OFF
         }
 
         /// <summary>
@@ -38,14 +38,14 @@ namespace ObleRio.Audio
         /// </summary>
         public static bool SetEnabled(MMDevice renderDevice, bool enabled)
         {
-            IAudioMute? udMute = FindSidetoneMute(renderDevice);
-            if (udMute == null)
+            IAudioMute? topologyMute = FindSidetoneMute(renderDevice);
+            if (topologyMute == null)
                 return KsSidetoneControl.SetMuted(renderDevice, !enabled);
             
             // An empty event context means no particular client is tagged as the source of the
             // change.
             Guid ctx = Guid.Empty;
-            udMute.SetMute(!enabled, ref ctx);
+            topologyMute.SetMute(!enabled, ref ctx);
             return true;
         }
 
@@ -54,8 +54,8 @@ namespace ObleRio.Audio
         /// </summary>
         public static bool Toggle(MMDevice renderDevice)
         {
-            IAudioMute? udMute = FindSidetoneMute(renderDevice);
-            if (udMute == null)
+            IAudioMute? topologyMute = FindSidetoneMute(renderDevice);
+            if (topologyMute == null)
             {
                 // A null state means the fallback could not read the switch, so nothing is written
                 // and false is reported.
@@ -68,11 +68,11 @@ namespace ObleRio.Audio
                 return wasMuted.Value;
             }
             
-            udMute.GetMute(out bool wasUdMuted);
+            topologyMute.GetMute(out bool wasTopologyMuted);
             Guid ctx = Guid.Empty;
-            udMute.SetMute(!wasUdMuted, ref ctx);
+            topologyMute.SetMute(!wasTopologyMuted, ref ctx);
             // Sidetone on is mute off, so the previous mute value is the new sidetone value.
-            return wasUdMuted; // return NEW state (sidetone on = was muted)
+            return wasTopologyMuted; // return NEW state (sidetone on = was muted)
         }
 
         /// <summary>
@@ -91,12 +91,12 @@ namespace ObleRio.Audio
             // Level, range and step are in dB for the topology node; the fallback supplies its own
             // dB triple.
             float min, max, raw, stepSize;
-            IAudioVolumeLevel? udVol = FindSidetoneVolume(renderDevice);
-            if (udVol != null)
+            IAudioVolumeLevel? topologyVolume = FindSidetoneVolume(renderDevice);
+            if (topologyVolume != null)
             {
                 // Channel 0 is read as representative of all channels.
-                udVol.GetLevelRange(0, out min, out max, out stepSize);
-                udVol.GetLevel(0, out raw);
+                topologyVolume.GetLevelRange(0, out min, out max, out stepSize);
+                topologyVolume.GetLevel(0, out raw);
             }
             else
             {
@@ -119,8 +119,8 @@ namespace ObleRio.Audio
         /// </summary>
         public static bool SetVolume(MMDevice renderDevice, float normalized)
         {
-            IAudioVolumeLevel? udVol = FindSidetoneVolume(renderDevice);
-            if (udVol == null)
+            IAudioVolumeLevel? topologyVolume = FindSidetoneVolume(renderDevice);
+            if (topologyVolume == null)
             {
                 var ks = KsSidetoneControl.GetVolumeDb(renderDevice);
                 // The fallback range must be read before writing, because the slider value is
@@ -131,12 +131,12 @@ namespace ObleRio.Audio
                 return KsSidetoneControl.SetVolumeDb(renderDevice, ksDb);
             }
             
-            udVol.GetLevelRange(0, out float min, out float max, out _);
+            topologyVolume.GetLevelRange(0, out float min, out float max, out _);
             float raw = ScalarToDb(Math.Clamp(normalized, 0f, 1f), min, max);
             Guid ctx = Guid.Empty;
             // Applies the same dB value to every channel, unlike the read path, which looks only
             // at channel 0.
-            udVol.SetLevelUniform(raw, ref ctx);
+            topologyVolume.SetLevelUniform(raw, ref ctx);
             return true;
         }
 
