@@ -122,11 +122,11 @@ internal static class KsSidetoneControl
     {
         // The endpoint's software device node has the audio hardware instance as its parent, and
         // that parent owns the KS filter interfaces.
-        var sw = GetParentInstanceId("SWD\\MMDEVAPI\\" + endpointId);
-        if (sw is null) return null;
+        var parentInstanceId = GetParentInstanceId("SWD\\MMDEVAPI\\" + endpointId);
+        if (parentInstanceId is null) return null;
         // Categories are tried in this order, and the first filter with a sidetone path wins.
         foreach (var category in new[] { KSCATEGORY_RENDER, KSCATEGORY_AUDIO, KSCATEGORY_CAPTURE })
-            foreach (var filterPath in GetInterfaces(category, sw))
+            foreach (var filterPath in GetInterfaces(category, parentInstanceId))
                 try
                 {
                     // Each filter is probed on its own; one that cannot be opened or queried is
