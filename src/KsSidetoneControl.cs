@@ -88,7 +88,7 @@ internal static class KsSidetoneControl
         {
             var (min, max) = GetRangeDb(h, node);
             // The node reports level in 1/65536 dB steps, so a raw value of -393216 is -6 dB.
-            return ((float)GetLong(h, KSPROPERTY_AUDIO_VOLUMELEVEL, node) / 65536f, min, max);
+            return (GetLong(h, KSPROPERTY_AUDIO_VOLUMELEVEL, node) / 65536f, min, max);
         });
     }
 
